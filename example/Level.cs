@@ -95,6 +95,11 @@ public class Level
         float F(int i) => float.Parse(w[i], CultureInfo.InvariantCulture);
         Vector3 At(int i) => new Vector3(F(i), 0f, F(i + 1));
         var her = Her();
+        if ((!her && w[0] is "hurt" or "stun" or "grab" or "leave") || (!EnemyDirector.instance && w[0] == "despawn"))
+        {
+            Console.WriteLine(w[0] + ": she is not in the level");
+            return 0f;
+        }
         switch (w[0])
         {
             case "floor":
@@ -137,6 +142,7 @@ public class Level
                 break;
             case "start":
             {
+                int[] amounts = { int.Parse(w[1]), int.Parse(w[2]), int.Parse(w[3]) };
                 var go = new GameObject("Enemy director");
                 go.SetActive(false);
                 var director = go.AddComponent<EnemyDirector>();
@@ -147,9 +153,9 @@ public class Level
                     setup.spawnObject = plainEnemy;
                     tier.Add(setup);
                 }
-                director.amountTier1 = int.Parse(w[1]);
-                director.amountTier2 = int.Parse(w[2]);
-                director.amountTier3 = int.Parse(w[3]);
+                director.amountTier1 = amounts[0];
+                director.amountTier2 = amounts[1];
+                director.amountTier3 = amounts[2];
                 go.SetActive(true);
                 director.enemiesSpawned.AddRange(Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None));
                 Console.WriteLine("director: tier " + string.Join(" | tier ", new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 }
@@ -188,8 +194,7 @@ public class Level
                 Item<ItemGrenade>(w[1]).TickStartRPC();
                 break;
             case "noise":
-                foreach (var e in Object.FindObjectsByType<EnemyStateInvestigate>(FindObjectsSortMode.None))
-                    if (Vector3.Distance(e.transform.position, At(1)) < 20f) e.Set(At(1));
+                foreach (var e in Object.FindObjectsByType<EnemyStateInvestigate>(FindObjectsSortMode.None)) e.Set(At(1));
                 break;
             case "hurt":
                 her.GetComponent<EnemyHealth>().Hurt(int.Parse(w[1]), Vector3.forward);
