@@ -34,7 +34,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
@@ -80,7 +79,7 @@ namespace BepInEx.Bootstrap
                     if (meta == null) continue;
                     PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = file };
                     Debug.Log("[Info   :   BepInEx] Loading [" + meta.Name + " " + meta.Version + "]");
-                    PluginInfos[meta.GUID].Instance = (BaseUnityPlugin)manager.AddComponent(type);
+                    manager.AddComponent(type);
                 }
             }
         }

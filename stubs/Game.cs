@@ -11,7 +11,7 @@ using UnityEngine.AI;
 using UnityEngine.Events;
 
 public enum EnemyState { None, Spawn, Roaming, Despawn }
-public enum InputKey { Jump, Grab, Crouch }
+public enum InputKey { Jump, Grab }
 
 public class EnemySetup : ScriptableObject
 {

@@ -93,7 +93,6 @@ namespace UnityEngine
         public void SetColor(int id, Color c) => SetColor(Shader.IDToProperty(id), c);
         public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : Color.black;
         public void SetFloat(string property, float f) => values[property] = f;
-        public float GetFloat(string property) => values.TryGetValue(property, out var v) && v is float f ? f : 0f;
     }
 
     public struct Bounds
@@ -115,7 +114,6 @@ namespace UnityEngine
         public Material[] materials => instances ??= sharedMaterial ? new[] { sharedMaterial = new Material(sharedMaterial) } : new Material[0];
     }
 
-    public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
 
     public class Light : Behaviour
