@@ -104,10 +104,10 @@ public class Level
         {
             case "floor":
                 NavMesh.floors.Add((F(1), F(2), F(3), F(4)));
-                Box("Floor", (At(1) + At(3)) / 2f + Vector3.down * 0.25f, new Vector3(Math.Abs(F(3) - F(1)), 0.5f, Math.Abs(F(4) - F(2))), "Default");
+                Box("Floor", (At(1) + At(3)) / 2f + Vector3.down * 0.25f, new Vector3(Math.Abs(F(3) - F(1)), 0.5f, Math.Abs(F(4) - F(2))));
                 break;
             case "wall":
-                Box("Wall", (At(1) + At(3)) / 2f + Vector3.up * 1.5f, new Vector3(Math.Max(0.2f, Math.Abs(F(3) - F(1))), 3f, Math.Max(0.2f, Math.Abs(F(4) - F(2)))), "Default");
+                Box("Wall", (At(1) + At(3)) / 2f + Vector3.up * 1.5f, new Vector3(Math.Max(0.2f, Math.Abs(F(3) - F(1))), 3f, Math.Max(0.2f, Math.Abs(F(4) - F(2)))));
                 break;
             case "point":
                 Place("Level point", At(1)).AddComponent<LevelPoint>();
@@ -230,11 +230,10 @@ public class Level
         return go;
     }
 
-    private static void Box(string name, Vector3 center, Vector3 size, string layer)
+    // On the Default layer, which blocks sight.
+    private static void Box(string name, Vector3 center, Vector3 size)
     {
-        var go = Place(name, center);
-        go.layer = LayerMask.NameToLayer(layer);
-        go.AddComponent<BoxCollider>().size = size;
+        Place(name, center).AddComponent<BoxCollider>().size = size;
     }
 
     private void AddPlayer(string name, Vector3 at, bool local)
