@@ -134,7 +134,7 @@ namespace BepInEx.Configuration
         internal object Default;
         internal ConfigDescription Description;
         internal ConfigFile File;
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -151,7 +151,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue { get => value; set => Value = (T)value; }
+        public override object BoxedValue => value;
     }
 
     // The .cfg layout that BepInEx writes: [Section], a comment block, then Key = Value. What is
