@@ -75,7 +75,7 @@ public class EnemyParent : MonoBehaviour
     {
         Spawned = true;
         Enemy.gameObject.SetActive(true);
-        if (EnemyDirector.instance) EnemyDirector.instance.enemiesSpawned.Add(this);
+        if (EnemyDirector.instance && !EnemyDirector.instance.enemiesSpawned.Contains(this)) EnemyDirector.instance.enemiesSpawned.Add(this);
         Debug.Log("[game] " + enemyName + " spawned at " + transform.position.ToString("0.0"));
         Enemy.GetComponent<EnemyStateSpawn>()?.OnSpawn.Invoke();
     }
