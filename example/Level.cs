@@ -146,7 +146,8 @@ public class Level
                 var go = new GameObject("Enemy director");
                 go.SetActive(false);
                 var director = go.AddComponent<EnemyDirector>();
-                foreach (var tier in new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 })
+                var tiers = new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 };
+                foreach (var tier in tiers)
                 {
                     var setup = ScriptableObject.CreateInstance<EnemySetup>();
                     setup.name = "Plain enemy";
@@ -158,8 +159,7 @@ public class Level
                 director.amountTier3 = amounts[2];
                 go.SetActive(true);
                 director.enemiesSpawned.AddRange(Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None));
-                Console.WriteLine("director: tier " + string.Join(" | tier ", new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 }
-                    .Select((t, i) => i + 1 + ": " + string.Join(", ", t.Select(s => s.name + " (" + s.rarity + ")")))));
+                Console.WriteLine("director: tier " + string.Join(" | tier ", tiers.Select((t, i) => i + 1 + ": " + string.Join(", ", t.Select(s => s.name + " (" + s.rarity + ")")))));
                 director.AmountSetup();
                 Console.WriteLine("director: queued " + string.Join(", ", director.enemyList.Select(s => s.name)) + "; totalAmount " + director.totalAmount);
                 if (SemiFunc.IsMasterClientOrSingleplayer()) director.SpawnQueue();

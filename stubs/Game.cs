@@ -190,7 +190,9 @@ public class EnemyRigidbody : MonoBehaviour
     public PlayerAvatar onGrabbedPlayerAvatar;
     private float grabTimer;
 
-    public void Teleport() => transform.position = followTarget.position + Vector3.up * yOffset;
+    private Vector3 Target => followTarget.position + Vector3.up * yOffset;
+
+    public void Teleport() => transform.position = Target;
 
     public void GrabbedBy(PlayerAvatar player)
     {
@@ -205,11 +207,11 @@ public class EnemyRigidbody : MonoBehaviour
     {
         if ((grabTimer -= Time.deltaTime) <= 0f) grabbed = false;
         var from = transform.position;
-        var to = Vector3.MoveTowards(from, followTarget.position + Vector3.up * yOffset, 10f * Time.deltaTime);
+        var to = Vector3.MoveTowards(from, Target, 10f * Time.deltaTime);
         rb.linearVelocity = (to - from) / Time.deltaTime;
         transform.position = to;
         // Stuck: away from where it should be, and not getting there.
-        bool stuck = (to - from).magnitude < 0.001f && (to - followTarget.position - Vector3.up * yOffset).magnitude > 0.05f;
+        bool stuck = (to - from).magnitude < 0.001f && (to - Target).magnitude > 0.05f;
         notMovingTimer = stuck ? notMovingTimer + Time.deltaTime : 0f;
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         foreach (var p in SemiFunc.PlayerGetList())

@@ -167,7 +167,7 @@ namespace Photon.Pun
                     }
                 }
             }
-            catch (EndOfStreamException) { inbox.Enqueue(() => Debug.Log("[photon] the other peer left")); }
+            // EndOfStreamException, when the other peer closes the link, is an IOException too.
             catch (IOException) { inbox.Enqueue(() => Debug.Log("[photon] the other peer left")); }
         }
 

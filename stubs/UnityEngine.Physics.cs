@@ -41,15 +41,13 @@ namespace UnityEngine
         {
             distance = 0f;
             float far = float.MaxValue;
-            var c = transform.position + center;
+            var min = transform.position + center - size / 2f;
+            var max = min + size;
+            float[] o = { origin.x, origin.y, origin.z }, d = { dir.x, dir.y, dir.z }, lo = { min.x, min.y, min.z }, hi = { max.x, max.y, max.z };
             for (int i = 0; i < 3; i++)
             {
-                float o = i == 0 ? origin.x : i == 1 ? origin.y : origin.z;
-                float d = i == 0 ? dir.x : i == 1 ? dir.y : dir.z;
-                float lo = (i == 0 ? c.x - size.x / 2 : i == 1 ? c.y - size.y / 2 : c.z - size.z / 2);
-                float hi = lo + (i == 0 ? size.x : i == 1 ? size.y : size.z);
-                if (Mathf.Abs(d) < 1e-8f) { if (o < lo || o > hi) return false; continue; }
-                float t1 = (lo - o) / d, t2 = (hi - o) / d;
+                if (Mathf.Abs(d[i]) < 1e-8f) { if (o[i] < lo[i] || o[i] > hi[i]) return false; continue; }
+                float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
                 distance = Mathf.Max(distance, Mathf.Min(t1, t2));
                 far = Mathf.Min(far, Mathf.Max(t1, t2));
                 if (distance > far) return false;

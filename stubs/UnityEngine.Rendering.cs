@@ -149,20 +149,21 @@ namespace UnityEngine
             var lines = File.ReadAllLines(path);
             if (lines.Length == 0 || !lines[0].StartsWith("#")) return null;
             var bundle = new AssetBundle { name = Path.GetFileName(path) };
-            var stack = new List<Transform>();
+            var stack = new List<Transform> { null };
+            string prefab = null;
             foreach (var line in lines.Skip(1).Where(l => l.Trim().Length > 0 && !l.StartsWith("#")))
             {
                 var words = line.Trim().Split(' ');
                 if (words[0] == "texture")
                     bundle.assets[words[1]] = new Texture2D(int.Parse(words[2]), int.Parse(words[3])) { name = Path.GetFileNameWithoutExtension(words[1]) };
                 else if (words[0] == "prefab")
-                    stack.Add(null);
+                    prefab = words[1];
                 else
                 {
                     int depth = (line.Length - line.TrimStart().Length) / 2;
                     var go = new GameObject(words[0]);
                     foreach (var component in words.Skip(1)) go.AddComponent(typeof(Object).Assembly.GetType("UnityEngine." + component));
-                    if (depth == 1) { go.asset = true; bundle.assets[lines.Last(l => l.StartsWith("prefab")).Split(' ')[1]] = go; }
+                    if (depth == 1) { go.asset = true; bundle.assets[prefab] = go; }
                     else go.transform.SetParent(stack[depth - 1], false);
                     if (stack.Count <= depth) stack.Add(null);
                     stack[depth] = go.transform;
