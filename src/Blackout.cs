@@ -112,7 +112,7 @@ internal static class Blackout
                         t.light.enabled = on && t.wasEnabled;
                 foreach (var t in props)
                     if (t.light != null && t.light.lightComponent != null)
-                        t.light.lightComponent.intensity = on ? t.intensity : 0f;
+                        t.light.lightComponent.intensity = on && !t.wasOff ? t.intensity : 0f;
             }
             if (flickerLeft <= 0f)
             {
@@ -136,7 +136,8 @@ internal static class Blackout
         // The screen: dark while the power is out, a red flash on scares, held red when caught.
         if (shade != null)
         {
-            float strength = shade.color.a;
+            // The darkness is last frame's alpha without last frame's flash on top of it.
+            float strength = shade.color.a - flash * 0.4f;
             // While flickering the shade only reaches 30% of its target: a ShadeStrength of 0.8
             // holds at 0.24, then 0.8 once the lights are out.
             float targetNow = shadeTarget * (Active && flickerLeft > 0f ? 0.3f : 1f);
@@ -278,8 +279,8 @@ internal static class Blackout
                 // it did before.
                 t.light.originalIntensity = t.intensity;
                 t.light.turnedOff = t.wasOff;
-                // Intensity is only written to lights active in the hierarchy.
-                if (t.light.lightComponent != null && t.light.gameObject.activeInHierarchy)
+                // Intensity is only written to lights active in the hierarchy that were on.
+                if (t.light.lightComponent != null && t.light.gameObject.activeInHierarchy && !t.wasOff)
                     t.light.lightComponent.intensity = t.intensity;
                 if (t.light.hasHalo && t.light.halo != null)
                     t.light.halo.enabled = !t.wasOff;
@@ -291,7 +292,7 @@ internal static class Blackout
             {
                 t.light.originalEmission = t.color;
                 t.light.turnedOff = t.wasOff;
-                t.light.material.SetColor(EmissionColorId, t.color);
+                t.light.material.SetColor(EmissionColorId, t.wasOff ? Color.black : t.color);
             }
         emissions.Clear();
     }

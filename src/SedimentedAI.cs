@@ -466,7 +466,7 @@ public class SedimentedAI : MonoBehaviour
                     else if (probing) target = null; // swung at, and nobody there
                     probing = false;
                 }
-                else stateTimer -= Time.deltaTime;
+                else if (stateTimer <= 0.6f) stateTimer -= Time.deltaTime;
                 // After the attack she goes back to chasing a living target, otherwise she roams.
                 if (stateTimer <= 0f) Set(Alive(target) ? State.Chase : State.Roam);
                 break;

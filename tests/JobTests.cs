@@ -62,6 +62,11 @@ public class JobTests
         Assert.Contains("[game] Ann hurt: health 100 -> 65", output);
         Assert.True(Distance(Her(s[1]), (-6f, 0f)) < 2.5f, output);
         Assert.True(Distance(Her(s[2]), (-6f, 0f)) > 3f, output);
+        // In the example's level she starts her swipe at Ann, 2 m away, at about 1.5 s; the blow
+        // lands after the 0.7 s wind-up, not before it.
+        var swipe = Statuses(Run(Level + "wait 2\nstatus\nwait 0.5\nstatus\n"));
+        Assert.Contains("Ann: at (10.0, 0.0, 4.0), health 100\n", swipe[0]);
+        Assert.Contains("Ann: at (10.0, 0.0, 4.0), health 65\n", swipe[1]);
     }
 
     [Fact]
