@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -15,14 +12,14 @@ internal static class Blackout
     public static bool Active;
     public static float Duration;
 
-    private static SedimentedAI? owner;
+    private static SedimentedAI owner;
     private static bool inRound;
     private static Vector3 startPos;
     private static bool reported;
     private static float sinceStart;
 
-    private static Canvas? canvas;
-    private static RawImage? shade;
+    private static Canvas canvas;
+    private static RawImage shade;
     private static float shadeTarget;
     private static float flash;        // brief red flash on scares
     private static float flickerLeft;  // the lights failing

@@ -1,7 +1,5 @@
 using System;
-using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
 
 namespace Sedimented;
 

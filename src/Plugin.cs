@@ -4,7 +4,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using REPOLib.Modules;
 using UnityEngine;
 
 namespace Sedimented
