@@ -198,16 +198,13 @@ internal static class Blackout
         // The level's own lights go through the game's lighting system. Switching the prop
         // lights off for real makes it stick, and their emission goes off with them.
         LightManager lm = LightManager.instance;
-        // This local shadows the props list, which is why the list is reached as Blackout.props
-        // below.
-        int props = 0;
         if (lm != null)
         {
             foreach (PropLight pl in lm.propLights)
             {
                 if (pl == null || pl.lightComponent == null || Vector3.Distance(pl.transform.position, at) > r)
                     continue;
-                Blackout.props.Add((pl, pl.originalIntensity, pl.turnedOff));
+                props.Add((pl, pl.originalIntensity, pl.turnedOff));
                 // Zeroing originalIntensity and setting turnedOff keeps the light manager from
                 // bringing the light back before RestoreLights.
                 pl.originalIntensity = 0f;
@@ -215,7 +212,6 @@ internal static class Blackout
                 pl.turnedOff = true;
                 if (pl.hasHalo && pl.halo != null)
                     pl.halo.enabled = false;
-                props++;
             }
             foreach (PropLightEmission pe in lm.propEmissions)
             {
@@ -255,7 +251,7 @@ internal static class Blackout
             dimmed.Add((l, l.intensity, true));
         }
 
-        Plugin.Log.LogInfo($"blackout: {props} prop lights, {emissions.Count} emissive props, " +
+        Plugin.Log.LogInfo($"blackout: {props.Count} prop lights, {emissions.Count} emissive props, " +
                            $"{dimmed.Count} other lights within {r:0} m");
     }
 
