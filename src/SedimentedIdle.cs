@@ -16,7 +16,7 @@ namespace Sedimented
         private Transform bun, skirt1, skirt2, skirt3;
         private Transform upperR, lowerR, handR, fan;
         private Transform upperL, lowerL;
-        private Transform rib1, rib2;
+        private Transform streamer1, streamer2;
         private float t;
         public bool frozen;
         public float walk;
@@ -156,8 +156,8 @@ namespace Sedimented
             fan = Find("Fan");
             upperL = Find("UpperArm_L");
             lowerL = Find("LowerArm_L");
-            rib1 = Find("Streamer_1");
-            rib2 = Find("Streamer_2");
+            streamer1 = Find("Streamer_1");
+            streamer2 = Find("Streamer_2");
             // A random phase keeps several of her from breathing in step.
             t = UnityEngine.Random.Range(0f, 10f);
         }
@@ -232,8 +232,8 @@ namespace Sedimented
             Rot(fan, 0f, Mathf.Sin(t * 4.5f + 0.4f) * 5f, 0f);
 
             // Streamers and the left arm keep their own swing.
-            Rot(rib1, Mathf.Sin(t * 2.3f) * 6f, 0f, Mathf.Sin(t * 1.9f) * 5f);
-            Rot(rib2, Mathf.Sin(t * 2.3f - 0.7f) * 8f, 0f, Mathf.Sin(t * 1.9f - 0.6f) * 7f);
+            Rot(streamer1, Mathf.Sin(t * 2.3f) * 6f, 0f, Mathf.Sin(t * 1.9f) * 5f);
+            Rot(streamer2, Mathf.Sin(t * 2.3f - 0.7f) * 8f, 0f, Mathf.Sin(t * 1.9f - 0.6f) * 7f);
             Rot(upperL, 0f, 0f, sway * 1.5f);
             Rot(lowerL, Mathf.Sin(t * 0.8f) * 2f, 0f, 0f);
 
