@@ -31,6 +31,7 @@ public class SedimentedAI : MonoBehaviour
     private float walkPhase;
     private Transform headBone;
     private const float AttackRange = 2.3f;
+    private const float EyeHeight = 2.3f;
     private float attackClock;
     private float unreachableFor;
     private bool probing;
@@ -440,9 +441,9 @@ public class SedimentedAI : MonoBehaviour
                 if (Impulse())
                 {
                     // The attack lasts 1.3 s and blocks the next one for 2.2 s.
-                    stateTimer = 1.3f;
+                    stateTimer = SedimentedIdle.SwipeLength;
                     hitCooldown = 2.2f;
-                    enemy.NavMeshAgent.Stop(1.3f);
+                    enemy.NavMeshAgent.Stop(SedimentedIdle.SwipeLength);
                 }
                 enemy.NavMeshAgent.Stop(0.3f);
                 // the one committed blow: whoever stands closest the moment the fan goes around.
@@ -637,7 +638,7 @@ public class SedimentedAI : MonoBehaviour
     // her head, so the eyes all look at the same one place
     private Vector3 LookPoint()
     {
-        if (!headBone) return transform.position + Vector3.up * AttackRange;
+        if (!headBone) return transform.position + Vector3.up * EyeHeight;
         return headBone.position;
     }
 
@@ -763,13 +764,13 @@ public class SedimentedAI : MonoBehaviour
         // the body stays upright: rotation on X and Z is frozen, and any leftover lean is levelled
         if (enemy && enemy.Rigidbody && enemy.Rigidbody.rb)
         {
-            var grb = enemy.Rigidbody.rb;
-            if ((grb.constraints & RigidbodyConstraints.FreezeRotationX) == 0)
-                grb.constraints |= RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ;
+            var rb = enemy.Rigidbody.rb;
+            if ((rb.constraints & RigidbodyConstraints.FreezeRotationX) == 0)
+                rb.constraints |= RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ;
             // eulerAngles run from 0 to 360, so a slight backward tilt reads near 359 and is
             // levelled too.
-            if (Mathf.Abs(grb.transform.eulerAngles.x) > 1f || Mathf.Abs(grb.transform.eulerAngles.z) > 1f)
-                grb.transform.rotation = Quaternion.Euler(0f, grb.transform.eulerAngles.y, 0f);
+            if (Mathf.Abs(rb.transform.eulerAngles.x) > 1f || Mathf.Abs(rb.transform.eulerAngles.z) > 1f)
+                rb.transform.rotation = Quaternion.Euler(0f, rb.transform.eulerAngles.y, 0f);
         }
         if (skinMats == null && model)
         {
@@ -867,7 +868,7 @@ public class SedimentedAI : MonoBehaviour
             bool seen = false;
             // The check uses the height her eyes would be at, 2.3 m above the point, from every
             // living player up to 60 m away.
-            foreach (var a in alive) if (SeesFrom(p + Vector3.up * AttackRange, a, 60f, enemy.VisionMask)) { seen = true; break; } // not where anyone can see her appear
+            foreach (var a in alive) if (SeesFrom(p + Vector3.up * EyeHeight, a, 60f, enemy.VisionMask)) { seen = true; break; } // not where anyone can see her appear
             if (seen) continue;
             enemy.EnemyTeleported(p);
             if (voice && Sounds.Teleport) voice.PlayOneShot(Sounds.Teleport, Plugin.VoiceVolume.Value);
@@ -917,7 +918,7 @@ public class SedimentedAI : MonoBehaviour
     private bool CanSee(PlayerAvatar p)
     {
         // Vision reaches 1.6 times Range, further than the range used for noticing players.
-        return SeesFrom(headBone ? headBone.position : transform.position + Vector3.up * AttackRange, p, Plugin.Range.Value * 1.6f, enemy.VisionMask);
+        return SeesFrom(headBone ? headBone.position : transform.position + Vector3.up * EyeHeight, p, Plugin.Range.Value * 1.6f, enemy.VisionMask);
     }
 
     private bool PickRoamPoint()
