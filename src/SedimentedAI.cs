@@ -28,7 +28,6 @@ public class SedimentedAI : MonoBehaviour
     private float hitCooldown;
     private float musicFade;
     private Vector3 lastPos;
-    private float walkPhase;
     private Transform headBone;
     private const float AttackRange = 2.3f;
     private const float EyeHeight = 2.3f;
@@ -195,8 +194,7 @@ public class SedimentedAI : MonoBehaviour
         // stands in
         if (!who) who = SemiFunc.PlayerGetNearestPlayerAvatarWithinRange(2.5f, at);
         foreach (var a in All)
-            if (a && a.isActiveAndEnabled && a.state != State.Dead && a.state != State.Despawn
-                && a.state == State.Blackout && a.blackoutClock > Plugin.SettleSeconds.Value
+            if (a && a.isActiveAndEnabled && a.state == State.Blackout && a.blackoutClock > Plugin.SettleSeconds.Value
                 && Alive(who) && a.roundPlayers.Contains(who.photonView.ViewID))
                 a.Caught(who.photonView.ViewID);
     }
