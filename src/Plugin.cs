@@ -262,7 +262,6 @@ namespace Sedimented
             // Inactive children are included. Each renderer gets a new material of its own.
             foreach (var r in go.GetComponentsInChildren<Renderer>(true))
             {
-                Texture used = Atlas;
                 var mat = new Material(GameShader) { name = "Sedimented (game)" };
 
                 // The first name the shader has wins, so this order decides where the atlas goes.
@@ -270,7 +269,7 @@ namespace Sedimented
                 {
                     if (mat.HasProperty(texProp))
                     {
-                        mat.SetTexture(texProp, used);
+                        mat.SetTexture(texProp, Atlas);
                         break;
                     }
                 }
@@ -345,7 +344,7 @@ namespace Sedimented
 
                 // The whole renderer now uses this material.
                 r.sharedMaterial = mat;
-                Log.LogInfo("material set: texture " + (used != null ? used.name + " " + used.width + "x" + used.height : "NULL")
+                Log.LogInfo("material set: texture " + (Atlas != null ? Atlas.name + " " + Atlas.width + "x" + Atlas.height : "NULL")
                             + ", fresnel colour " + (mat.HasProperty("_FresnelColor")
                                 ? mat.GetColor("_FresnelColor").ToString() : "n/a"));
             }
